@@ -4,6 +4,7 @@ namespace _01B_DemoWindows
     using System.Collections.Generic;
     using System.Drawing;
     using System.Drawing.Imaging;
+    using ImageFormat = System.Drawing.Imaging.ImageFormat;
     using System.IO;
     using System.Threading.Tasks;
     using Microsoft.Win32;
@@ -259,12 +260,12 @@ namespace _01B_DemoWindows
         #region get status values
         private void btnRequestStatus_Click(object sender, RoutedEventArgs e)
         {
-            int response_status = sendRequestCommand((byte)Common.RequestCommand.GET_STATUS);
+            int response_status = sendRequestCommand((byte)Common.PcCommand.CMD_REQUEST_STATUS);
             Console.Out.WriteLine("Click: " + response_status);
             switch (response_status)
             {
-                case (int)Common.StatusNameForFunction.STATUS_READY: lblStatus.Content = DateTime.Now.ToString("HH:mm:ss") + Environment.NewLine + "READY"; break;
-                case (int)Common.StatusNameForFunction.STATUS_LIVE: lblStatus.Content = DateTime.Now.ToString("HH:mm:ss") + Environment.NewLine + "LIVE"; break;
+                case (int)Common.CameraStatus.STATUS_READY: lblStatus.Content = DateTime.Now.ToString("HH:mm:ss") + Environment.NewLine + "READY"; break;
+                case (int)Common.CameraStatus.STATUS_LIVE: lblStatus.Content = DateTime.Now.ToString("HH:mm:ss") + Environment.NewLine + "LIVE"; break;
                 default: lblStatus.Content = DateTime.Now.ToString("HH:mm:ss") + Environment.NewLine + "UNKNOW"; break;
             }
         }
@@ -281,7 +282,7 @@ namespace _01B_DemoWindows
                 client = new TcpClient(Common.CAMERA_IP, 3678);
                 nwStream = client.GetStream();
 
-                nwStream.WriteByte((byte)Common.RequestCommand.STOP_IMAGE_MODE);
+                nwStream.WriteByte((byte)Common.PcCommand.CMD_STOP);
                 int response_status = nwStream.ReadByte();
                 if (response_status == 0)
                 {
@@ -319,8 +320,8 @@ namespace _01B_DemoWindows
         #region btnLive
         private void btnLive_Click(object sender, RoutedEventArgs e)
         {
-            int response = sendRequestCommand((byte)Common.RequestCommand.GET_STATUS);
-            if ((int)Common.StatusNameForFunction.STATUS_READY != response)
+            int response = sendRequestCommand((byte)Common.PcCommand.CMD_REQUEST_STATUS);
+            if ((int)Common.CameraStatus.STATUS_READY != response)
             {
                 MessageBox.Show("Status is not STATUS_READY.", "Response status", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
@@ -344,9 +345,9 @@ namespace _01B_DemoWindows
                     // Init count statistical
                     this.gCount = 0;
 
-                    var status = sendRequestCommand((byte)Common.RequestCommand.START_LIVE);
+                    var status = sendRequestCommand((byte)Common.PcCommand.CMD_LIVE);
                     Common.showResponseStatus(status);
-                    if (status == (int)Common.ResponseStatus.OK)
+                    if (status == (int)Common.ResponseStatus.CMD_SUCCESS)
                     {
                         isFirstRun = false;
                         Thread thread = new Thread(RunLive);
@@ -376,7 +377,7 @@ namespace _01B_DemoWindows
                 client = new TcpClient(Common.CAMERA_IP, 3678);
                 nwStream = client.GetStream();
 
-                nwStream.WriteByte((byte)Common.RequestCommand.STOP_CAMERA);
+                nwStream.WriteByte((byte)Common.PcCommand.CMD_STOP_CAMERA);
                 int response_status = nwStream.ReadByte();
                 if (response_status == 0)
                 {
@@ -702,8 +703,8 @@ namespace _01B_DemoWindows
 
                     client = new TcpClient(Common.CAMERA_IP, 3678);
                     nwStream = client.GetStream();
-                    nwStream.WriteByte((byte)Common.RequestCommand.SAVE_SETTING);
-                    if (nwStream.ReadByte() == (int)Common.ResponseStatus.OK) MessageBox.Show("Setting the camera succeeded!", "Setting status", MessageBoxButton.OK, MessageBoxImage.Information);
+                    nwStream.WriteByte((byte)Common.PcCommand.CMD_MOVE_SETTING_FILE);
+                    if (nwStream.ReadByte() == (int)Common.ResponseStatus.CMD_SUCCESS) MessageBox.Show("Setting the camera succeeded!", "Setting status", MessageBoxButton.OK, MessageBoxImage.Information);
                     else MessageBox.Show("Setting the camera failed!", "Setting status", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 catch (Exception)
