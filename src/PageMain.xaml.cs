@@ -1124,8 +1124,8 @@ namespace _01B_DemoWindows
 
             double range = (maxVal - minVal) / 13;
             int level = (int)((pV - minVal) / range);
-            double levelStart = level * range;
-            double levelEnd = (level + 1) * range;
+            double levelStart = minVal + level * range;
+            double levelEnd = minVal + (level + 1) * range;
 
             switch (level)
             {
