@@ -698,7 +698,7 @@ namespace _01B_DemoWindows
                 try
                 {
                     WebClient ftpClient = new WebClient();
-                    ftpClient.Credentials = new NetworkCredential("user", "<ftp-password>");
+                    ftpClient.Credentials = new NetworkCredential(Common.FTP_USERNAME, Common.FTP_PASSWORD);
                     ftpClient.UploadFile(Common.FTP_FOLDER + "/" + "current_snap_param.json", WebRequestMethods.Ftp.UploadFile, "setting/" + "current_snap_param.json");
 
                     client = new TcpClient(Common.CAMERA_IP, 3678);
