@@ -620,6 +620,7 @@ namespace _01B_DemoWindows
                     warning += "\n\t - minValue > maxValue";
                     warning += "\n\t - No.Lines > 32500";
                     MessageBox.Show(warning, "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
                 }
 
                 if (Common.isAreaCamera)
@@ -707,9 +708,11 @@ namespace _01B_DemoWindows
                     if (nwStream.ReadByte() == (int)Common.ResponseStatus.CMD_SUCCESS) MessageBox.Show("Setting the camera succeeded!", "Setting status", MessageBoxButton.OK, MessageBoxImage.Information);
                     else MessageBox.Show("Setting the camera failed!", "Setting status", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    MessageBox.Show("Can not send setting to camera by FTP!", "Setting status", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    Console.Out.WriteLine("[FENRALOR_ERROR] " + ex.ToString());
+                    MessageBox.Show(string.Format("Can not send setting to camera by FTP!\nError code:\"{0}\"", ex.Message), "Setting status", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
                 }
 
                 gIsChangeInput = false;
@@ -738,6 +741,7 @@ namespace _01B_DemoWindows
                     warning += "\n\t - minValue > maxValue";
                     warning += "\n\t - No.Lines > 32500";
                     MessageBox.Show(warning, "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
                 }
 
                 if (Common.isAreaCamera)
@@ -1022,8 +1026,7 @@ namespace _01B_DemoWindows
             System.Drawing.Rectangle rect = new System.Drawing.Rectangle(0, 0, width, height);
             System.Drawing.Imaging.BitmapData bmpData = bmpNew.LockBits(rect, ImageLockMode.WriteOnly, bmpNew.PixelFormat);
             IntPtr ptr = bmpData.Scan0;
-            var bytes_buf = bmpData.Stride * height;
-            System.Runtime.InteropServices.Marshal.Copy(buffer, 0, ptr, bytes_buf);
+            for (int y = 0; y < height; y++) System.Runtime.InteropServices.Marshal.Copy(buffer, y * width, ptr + y * bmpData.Stride, width);
 
             bmpNew.UnlockBits(bmpData);
         }
@@ -1123,7 +1126,7 @@ namespace _01B_DemoWindows
             if (pV >= maxVal) pV = maxVal;
 
             double range = (maxVal - minVal) / 13;
-            int level = (int)((pV - minVal) / range);
+            int level = Math.Min((int)((pV - minVal) / range), 12);
             double levelStart = minVal + level * range;
             double levelEnd = minVal + (level + 1) * range;
 
@@ -1424,7 +1427,6 @@ namespace _01B_DemoWindows
         {
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             socket.ReceiveBufferSize = RECEIVE_BUFF_SIZE;
-            socket.Connect(Common.CAMERA_IP, 3679);
             byte[] buffer = new byte[RECEIVE_BUFF_SIZE];
             byte[] bufBlobCount = new byte[4];
 
@@ -1469,6 +1471,7 @@ namespace _01B_DemoWindows
 
             try
             {
+                socket.Connect(Common.CAMERA_IP, 3679);
                 Bitmap bitmap = null;
                 while (bLive)
                 {
@@ -1499,6 +1502,7 @@ namespace _01B_DemoWindows
 
                     if (!isReceivedJob)
                     {
+                        if (null != bitmap) bitmap.Dispose();
                         if (gIsLaser && gProfileOnly) bitmap = new Bitmap(width, height, PixelFormat.Format8bppIndexed);
                         else {
                             if (socket.Available < width * height)
@@ -1539,6 +1543,7 @@ namespace _01B_DemoWindows
                         int status = runLiveBlobs(socket, ref count_blobs, bufBlobCount, bitmap, bitmap24);
                         if (status == 0)
                         {
+                            bitmap24.Dispose();
                             continue;
                         }
                         else if (status == -1)
@@ -1600,6 +1605,7 @@ namespace _01B_DemoWindows
                         if (gBmp24 != null) gBmp24.Dispose();
                         gBmp24 = bitmap24;
                     }
+                    else bitmap24.Dispose();
 
                     width = height = -1;
                     count_blobs = -1;
@@ -1611,10 +1617,11 @@ namespace _01B_DemoWindows
             catch (Exception ex)
             {
                 Console.Out.WriteLine("[FENRALOR_ERROR]: TaskCanceledException " + ex.ToString());
+                if (bLive) this.Dispatcher.BeginInvoke((Action)(() => btnStop_Click(null, null)), null);
             }
 
             Console.Out.WriteLine("[FENRALOR_INFO]: socket.Shutdown bLive = " + bLive + ";");
-            socket.Shutdown(SocketShutdown.Both);
+            if (socket.Connected) socket.Shutdown(SocketShutdown.Both);
             socket.Close();
         }
         #endregion Run live
