@@ -40,9 +40,9 @@ namespace _01B_DemoWindows
             MainNav.Content = p1;
 
             if (Common.isAreaCamera)
-                p1.init("area_snap_param.json");
+                p1.init(Common.SETTING_AREA_CAM_FILENAME);
             else
-                p1.init("laser_param.json");
+                p1.init(Common.SETTING_LASER_CAM_FILENAME);
 
         }
 
@@ -62,9 +62,9 @@ namespace _01B_DemoWindows
             if (currentCamera != Common.isAreaCamera || currentLanguage != p2.currentLanguage)
             {
                 if (Common.isAreaCamera)
-                    p1.init("area_snap_param.json");
+                    p1.init(Common.SETTING_AREA_CAM_FILENAME);
                 else
-                    p1.init("laser_param.json");
+                    p1.init(Common.SETTING_LASER_CAM_FILENAME);
 
                 currentCamera = Common.isAreaCamera;
                 currentLanguage = p2.currentLanguage;

@@ -19,7 +19,7 @@ namespace _01B_DemoWindows
             InitializeComponent();
 
             // Must run after InitializeComponent, because init writes to the named controls.
-            init("setting/camera_ip.txt");
+            init(Common.SETTING_FOLDER + Common.CAMERA_IP_FILENAME);
             if (File.Exists(LANGUAGE_JP_FILENAME))
                 rbLanguageJapanese.IsChecked = true;
             else
@@ -140,7 +140,7 @@ namespace _01B_DemoWindows
             {
                 // This content is replaced at once by saveConfig on the same file. It only matters
                 // if saveConfig fails.
-                StreamWriter writer = File.CreateText("setting/camera_ip.txt");
+                StreamWriter writer = File.CreateText(Common.SETTING_FOLDER + Common.CAMERA_IP_FILENAME);
                 writer.WriteLine(txtIPAreaCamera.Text);
                 writer.WriteLine(txtIPLaserCamera.Text);
                 writer.Dispose();
@@ -152,7 +152,7 @@ namespace _01B_DemoWindows
                 else
                     Common.CAMERA_IP = txtIPLaserCamera.Text;
 
-                saveConfig("setting/camera_ip.txt");
+                saveConfig(Common.SETTING_FOLDER + Common.CAMERA_IP_FILENAME);
                 Common.isAreaCamera = rbAreaDefault.IsChecked.Value;
                 Common.FTP_FOLDER = "ftp://" + Common.CAMERA_IP + (Common.IS_DRAVIVIA_SIMULATION ? "" : "/ftp");
                 MessageBox.Show("Save configuration successful", "Save config", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -60,9 +60,9 @@ namespace _01B_DemoWindows
             gScrollHeight = this.scroll.Height;
             gScrollWidth = this.scroll.ActualWidth;
 
-            this.init("area_snap_param.json");
-            if (!Directory.Exists("setting/")) Directory.CreateDirectory("setting/");
-            var jsonInterface = Common.ReadSettings("interface.json");
+            this.init(Common.SETTING_AREA_CAM_FILENAME);
+            if (!Directory.Exists(Common.SETTING_FOLDER)) Directory.CreateDirectory(Common.SETTING_FOLDER);
+            var jsonInterface = Common.ReadSettings(Common.SETTING_MAXVALUE_FILENAME);
             if (null == jsonInterface)
             {
                 jsonInterface = new JObject();
@@ -70,7 +70,7 @@ namespace _01B_DemoWindows
                 jsonInterface.Add("nProfile", 1000);
                 jsonInterface.Add("minValue", 1000);
                 jsonInterface.Add("maxValue", 1000);
-                Common.WriteSettings("interface.json", jsonInterface);
+                Common.WriteSettings(Common.SETTING_MAXVALUE_FILENAME, jsonInterface);
             }
             this.settingX0Y0.IsEnabled = bool.Parse(jsonInterface["enablex0y0"].ToString());
             this.slProfile.Maximum = double.Parse(jsonInterface["nProfile"].ToString(), provider);
@@ -134,7 +134,7 @@ namespace _01B_DemoWindows
             this.chkContinuousArea.IsChecked = settings["areaContinuous"].ToString() != "0";
             this.txtNoLines.Text = settings["areaNoLines"].ToString();
 
-            if (configFile == "laser_param.json")
+            if (configFile == Common.SETTING_LASER_CAM_FILENAME)
             {
                 this.txt3DNoProfile.Text = settings["3dNoProfile"].ToString();
                 this.txt3DMinValue.Text = settings["3dMinValue"].ToString();
@@ -279,12 +279,12 @@ namespace _01B_DemoWindows
 
             try
             {
-                client = new TcpClient(Common.CAMERA_IP, 3678);
+                client = new TcpClient(Common.CAMERA_IP, Common.COMMAND_PORT);
                 nwStream = client.GetStream();
 
                 nwStream.WriteByte((byte)Common.PcCommand.CMD_STOP);
                 int response_status = nwStream.ReadByte();
-                if (response_status == 0)
+                if (response_status == (int)Common.ResponseStatus.CMD_SUCCESS)
                 {
                     MessageBox.Show("Image mode stopped.", "Live Stop", MessageBoxButton.OK, MessageBoxImage.Information);
                     bLive = false;
@@ -292,7 +292,7 @@ namespace _01B_DemoWindows
             }
             catch (Exception ex)
             {
-                MessageBox.Show(string.Format("Can not request status on " + Common.CAMERA_IP + ":" + 3678 + "\nError code:\"{0}\"", ex.Message), "Response status", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(string.Format("Can not request status on " + Common.CAMERA_IP + ":" + Common.COMMAND_PORT + "\nError code:\"{0}\"", ex.Message), "Response status", MessageBoxButton.OK, MessageBoxImage.Warning);
                 Console.Out.WriteLine("[FENRALOR_ERROR]: " + ex.ToString());
             }
             finally
@@ -337,8 +337,8 @@ namespace _01B_DemoWindows
                     {
                         MessageBoxResult message = MessageBox.Show("Your params are changed. \nDo you want to send that changed ?", "Confirmation", MessageBoxButton.YesNo, MessageBoxImage.Information);
                         if (message == MessageBoxResult.Yes) { btnSendSettings_Click(null, null); }
-                        else if (Common.isAreaCamera) { this.init("area_snap_param.json"); }
-                        else { this.init("laser_param.json"); }
+                        else if (Common.isAreaCamera) { this.init(Common.SETTING_AREA_CAM_FILENAME); }
+                        else { this.init(Common.SETTING_LASER_CAM_FILENAME); }
                         gIsChangeInput = false;
                     }
 
@@ -374,12 +374,12 @@ namespace _01B_DemoWindows
 
             try
             {
-                client = new TcpClient(Common.CAMERA_IP, 3678);
+                client = new TcpClient(Common.CAMERA_IP, Common.COMMAND_PORT);
                 nwStream = client.GetStream();
 
                 nwStream.WriteByte((byte)Common.PcCommand.CMD_STOP_CAMERA);
                 int response_status = nwStream.ReadByte();
-                if (response_status == 0)
+                if (response_status == (int)Common.ResponseStatus.CMD_SUCCESS)
                 {
                     MessageBox.Show("Camera stopped.", "Camera status", MessageBoxButton.OK, MessageBoxImage.Information);
                     bLive = false;
@@ -387,7 +387,7 @@ namespace _01B_DemoWindows
             }
             catch (Exception ex)
             {
-                MessageBox.Show(string.Format("Can not request status on " + Common.CAMERA_IP + ":" + 3678 + "\nError code:\"{0}\"", ex.Message), "Response status", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(string.Format("Can not request status on " + Common.CAMERA_IP + ":" + Common.COMMAND_PORT + "\nError code:\"{0}\"", ex.Message), "Response status", MessageBoxButton.OK, MessageBoxImage.Warning);
                 Console.Out.WriteLine("[FENRALOR_ERROR]: " + ex.ToString());
             }
             finally
@@ -513,8 +513,8 @@ namespace _01B_DemoWindows
         #region Save image
         private void btnSaveImage_Click(object sender, RoutedEventArgs e)
         {
-            if (!System.IO.Directory.Exists("save_image/")) System.IO.Directory.CreateDirectory("save_image/");
-            if (!System.IO.Directory.Exists("save_profile/")) System.IO.Directory.CreateDirectory("save_profile/");
+            if (!Directory.Exists(Common.IMAGE_FOLDER)) Directory.CreateDirectory(Common.IMAGE_FOLDER);
+            if (!Directory.Exists(Common.PROFILE_FOLDER)) Directory.CreateDirectory(Common.PROFILE_FOLDER);
 
             try
             {
@@ -549,7 +549,7 @@ namespace _01B_DemoWindows
                             graph.DrawImage(bmp, bitmapSource.Width + distance, bitmapMerge.Height - bmp.Height);
                             bmp.Dispose();
                         }
-                        bitmapMerge.Save("save_image/" + fileName);
+                        bitmapMerge.Save(Common.IMAGE_FOLDER + fileName);
 
                         bitmap.Dispose();
                         bitmapSource.Dispose();
@@ -560,7 +560,7 @@ namespace _01B_DemoWindows
                             MessageBox.Show("Save current image successful", "Save image", MessageBoxButton.OK, MessageBoxImage.Information);
                             return;
                         }
-                        StreamWriter sr = new StreamWriter("save_profile/" + fileName + ".csv");
+                        StreamWriter sr = new StreamWriter(Common.PROFILE_FOLDER + fileName + ".csv");
                         for (int i = 0; i < gProfiles.Count; i++)
                         {
                             for (int j = 0; j < gProfiles[i].Length; j++) sr.Write(string.Format("{0:0.00}", gProfiles[i][j]) + ",");
@@ -571,15 +571,15 @@ namespace _01B_DemoWindows
 
                     else
                     {
-                        gBmp24.Save("save_image/" + fileName);
-                        StreamWriter sr = new StreamWriter("save_profile/" + fileName + ".csv");
+                        gBmp24.Save(Common.IMAGE_FOLDER + fileName);
+                        StreamWriter sr = new StreamWriter(Common.PROFILE_FOLDER + fileName + ".csv");
                         LineSeries profiles = (LineSeries)plotCentroidProfile.Model.Series[0];
                         for (int j = 0; j < profiles.Points.Count; j++) sr.Write(string.Format("{0:0.00}", profiles.Points[j].Y) + ",");
                         sr.Close();
                     }
 
-                    using (var stream = System.IO.File.Create("save_profile///" + fileName + ".dat", 2048, System.IO.FileOptions.None))
-                    using (var bw = new System.IO.BinaryWriter(stream))
+                    using (var stream = File.Create(Common.PROFILE_FOLDER + fileName + ".dat", 2048, FileOptions.None))
+                    using (var bw = new BinaryWriter(stream))
                     {
                         if (gProfiles.Count > 0)
                         {
@@ -595,7 +595,7 @@ namespace _01B_DemoWindows
                         }
                     }
                 }
-                else gBmp24.Save("save_image/" + fileName);
+                else gBmp24.Save(Common.IMAGE_FOLDER + fileName);
                 MessageBox.Show("Save current image successful", "Save image", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
@@ -625,7 +625,7 @@ namespace _01B_DemoWindows
 
                 if (Common.isAreaCamera)
                 {
-                    JObject snapFlash = Common.ReadSettings("flash_param_area_camera.json");
+                    JObject snapFlash = Common.ReadSettings(Common.SETTING_FLASH_SETTING_FILENAME);
                     if (null == snapFlash)
                     {
                         MessageBox.Show("Setting the camera failed!\nflash_param_area_camera.json is empty. You must save flash setting in config tab before send setting", "Setting status", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -637,7 +637,7 @@ namespace _01B_DemoWindows
                 }
                 else
                 {
-                     JObject laserFlash = Common.ReadSettings("extend_laser_param.json");
+                     JObject laserFlash = Common.ReadSettings(Common.SETTING_EXTEND_LASER_CAM_FILENAME);
                      if (null == laserFlash)
                      {
                          MessageBox.Show("Setting the camera failed!\nextend_laser_param.json is empty. You must save laser setting in config tab before send setting", "Setting status", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -691,18 +691,18 @@ namespace _01B_DemoWindows
                 if (gProfileOnly) settings["profileOnly"] = new JValue(1);
                 else settings["profileOnly"] = new JValue(0);
 
-                if (Common.isAreaCamera) Common.WriteSettings("area_snap_param.json", settings);
-                else Common.WriteSettings("laser_param.json", settings);
-                Common.WriteSettings("current_snap_param.json", settings);
+                if (Common.isAreaCamera) Common.WriteSettings(Common.SETTING_AREA_CAM_FILENAME, settings);
+                else Common.WriteSettings(Common.SETTING_LASER_CAM_FILENAME, settings);
+                Common.WriteSettings(Common.SETTING_FILENAME, settings);
 
                 // Send configuration to camera by FTP
                 try
                 {
                     WebClient ftpClient = new WebClient();
                     ftpClient.Credentials = new NetworkCredential(Common.FTP_USERNAME, Common.FTP_PASSWORD);
-                    ftpClient.UploadFile(Common.FTP_FOLDER + "/" + "current_snap_param.json", WebRequestMethods.Ftp.UploadFile, "setting/" + "current_snap_param.json");
+                    ftpClient.UploadFile(Common.FTP_FOLDER + "/" + Common.SETTING_FILENAME, WebRequestMethods.Ftp.UploadFile, Common.SETTING_FOLDER + Common.SETTING_FILENAME);
 
-                    client = new TcpClient(Common.CAMERA_IP, 3678);
+                    client = new TcpClient(Common.CAMERA_IP, Common.COMMAND_PORT);
                     nwStream = client.GetStream();
                     nwStream.WriteByte((byte)Common.PcCommand.CMD_MOVE_SETTING_FILE);
                     if (nwStream.ReadByte() == (int)Common.ResponseStatus.CMD_SUCCESS) MessageBox.Show("Setting the camera succeeded!", "Setting status", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -746,7 +746,7 @@ namespace _01B_DemoWindows
 
                 if (Common.isAreaCamera)
                 {
-                    JObject snapFlash = Common.ReadSettings("flash_param_area_camera.json");
+                    JObject snapFlash = Common.ReadSettings(Common.SETTING_FLASH_SETTING_FILENAME);
                     if (null == snapFlash)
                     {
                         MessageBox.Show("Setting the camera failed!\nflash_param_area_camera.json is empty. You must save flash setting in config tab before save setting", "Setting status", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -759,7 +759,7 @@ namespace _01B_DemoWindows
 
                 else
                 {
-                    JObject laserFlash = Common.ReadSettings("extend_laser_param.json");
+                    JObject laserFlash = Common.ReadSettings(Common.SETTING_EXTEND_LASER_CAM_FILENAME);
                     if (null == laserFlash)
                     {
                         MessageBox.Show("Setting the camera failed!\nextend_laser_param.json is empty. You must save laser setting in config tab before save setting", "Setting status", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -820,9 +820,9 @@ namespace _01B_DemoWindows
                 if (gProfileOnly) settings["profileOnly"] = new JValue(1);
                 else settings["profileOnly"] = new JValue(0);
 
-                if (Common.isAreaCamera) Common.WriteSettings("area_snap_param.json", settings);
-                else Common.WriteSettings("laser_param.json", settings);
-                Common.WriteSettings("current_snap_param.json", settings);
+                if (Common.isAreaCamera) Common.WriteSettings(Common.SETTING_AREA_CAM_FILENAME, settings);
+                else Common.WriteSettings(Common.SETTING_LASER_CAM_FILENAME, settings);
+                Common.WriteSettings(Common.SETTING_FILENAME, settings);
                 MessageBox.Show("Save setting the camera succeeded!", "Setting status", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
@@ -1001,7 +1001,7 @@ namespace _01B_DemoWindows
             int status = -1;
             try
             {
-                client = new TcpClient(Common.CAMERA_IP, 3678);
+                client = new TcpClient(Common.CAMERA_IP, Common.COMMAND_PORT);
                 nwStream = client.GetStream();
 
                 nwStream.WriteByte(command);
@@ -1009,7 +1009,7 @@ namespace _01B_DemoWindows
             }
             catch (Exception ex)
             {
-                MessageBox.Show(string.Format("Can not request status on " + Common.CAMERA_IP + ":" + 3678 + "\nError code:\"{0}\"", ex.Message), "Response status", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(string.Format("Can not request status on " + Common.CAMERA_IP + ":" + Common.COMMAND_PORT + "\nError code:\"{0}\"", ex.Message), "Response status", MessageBoxButton.OK, MessageBoxImage.Warning);
                 Console.Out.WriteLine("[FENRALOR_ERROR]: " + ex.ToString());
             }
             finally
@@ -1471,7 +1471,7 @@ namespace _01B_DemoWindows
 
             try
             {
-                socket.Connect(Common.CAMERA_IP, 3679);
+                socket.Connect(Common.CAMERA_IP, Common.OPERATION_PORT);
                 Bitmap bitmap = null;
                 while (bLive)
                 {
