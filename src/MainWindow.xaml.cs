@@ -14,22 +14,22 @@ namespace _01B_DemoWindows
         /// The three pages are created once with the window and reused, so switching pages keeps
         /// each page's state instead of rebuilding it.
         /// </summary>
-        PageMain p1 = new PageMain();
-        PageConfig p2 = new PageConfig();
-        PageAbout p3 = new PageAbout();
+        PageMain pageMain = new PageMain();
+        PageConfig pageConfig = new PageConfig();
+        PageAbout pageAbout = new PageAbout();
         /// <summary>
         /// Snapshot of the camera type and language the main page was last loaded with; compared on
         /// return to decide whether to reload parameters.
         /// </summary>
         bool currentCamera = Common.isAreaCamera;
-        int currentLanguage = 0;
+        int currentLanguage = (int)Common.Language.ENGLISH;
 
 
         public MainWindow()
         {
             // The simulation flag file must be checked before any page initializes, because the
             // FTP folder is rebuilt here without the "/ftp" suffix.
-            if (System.IO.File.Exists("is_dravivia_simulation.txt"))
+            if (File.Exists("is_dravivia_simulation.txt"))
             {
                 Common.IS_DRAVIVIA_SIMULATION = true;
                 Common.FTP_FOLDER = "ftp://" + Common.CAMERA_IP + (Common.IS_DRAVIVIA_SIMULATION ? "" : "/ftp");
@@ -37,37 +37,37 @@ namespace _01B_DemoWindows
 
             InitializeComponent();
 
-            MainNav.Content = p1;
+            MainNav.Content = pageMain;
 
             if (Common.isAreaCamera)
-                p1.init(Common.SETTING_AREA_CAM_FILENAME);
+                pageMain.init(Common.SETTING_AREA_CAM_FILENAME);
             else
-                p1.init(Common.SETTING_LASER_CAM_FILENAME);
+                pageMain.init(Common.SETTING_LASER_CAM_FILENAME);
 
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // Set Flag to false when Page closing to let Thread in PageMain stop loop
-            p1.bLive = false;
+            pageMain.bLive = false;
         }
 
         #region MENU EVENTS
 
         private void btnGotoPageMain(object sender, RoutedEventArgs e)
         {
-            MainNav.Content = p1;
+            MainNav.Content = pageMain;
             
             // If camera or language has changed -> reload param
-            if (currentCamera != Common.isAreaCamera || currentLanguage != p2.currentLanguage)
+            if (currentCamera != Common.isAreaCamera || currentLanguage != pageConfig.currentLanguage)
             {
                 if (Common.isAreaCamera)
-                    p1.init(Common.SETTING_AREA_CAM_FILENAME);
+                    pageMain.init(Common.SETTING_AREA_CAM_FILENAME);
                 else
-                    p1.init(Common.SETTING_LASER_CAM_FILENAME);
+                    pageMain.init(Common.SETTING_LASER_CAM_FILENAME);
 
                 currentCamera = Common.isAreaCamera;
-                currentLanguage = p2.currentLanguage;
+                currentLanguage = pageConfig.currentLanguage;
             }
         }
 
@@ -75,15 +75,15 @@ namespace _01B_DemoWindows
         {
             // Config is blocked while live capture runs, so settings cannot change under the
             // running capture.
-            if (p1.bLive)
+            if (pageMain.bLive)
                 MessageBox.Show("You must stop live to go to the config page", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             else
-                MainNav.Content = p2;
+                MainNav.Content = pageConfig;
         }
 
         private void btnGotoConfigAbout(object sender, RoutedEventArgs e)
         {
-            MainNav.Content = p3;
+            MainNav.Content = pageAbout;
         }
         #endregion
     }
