@@ -109,8 +109,7 @@ namespace _01B_DemoWindows
             if (!File.Exists(jsonFileName))
                 return null;
 
-            JObject settings = JObject.Parse(File.ReadAllText(jsonFileName));            
-            return settings;
+            return JObject.Parse(File.ReadAllText(jsonFileName));
         }
 
         public static void WriteSettings(string jsonFileName, JObject settings)

@@ -40,7 +40,7 @@ namespace _01B_DemoWindows
         private double gMinVal = 0, gMaxVal = 0;
 
         // Thread
-        private bool gIsLaser = true, gIsBlob = true, gI3dImage = false, gAreaLineImage = false, gAreaContinuous = false, gProfileOnly = false, g3DContinuous = false, gbLoadProfileFromFile = false;
+        private bool gIsLaser = true, gIsBlob = true, gIs3dImage = false, gAreaLineImage = false, gAreaContinuous = false, gProfileOnly = false, g3DContinuous = false, gbLoadProfileFromFile = false;
 
         // For gProfile
         System.Globalization.NumberFormatInfo provider = new System.Globalization.NumberFormatInfo();
@@ -604,7 +604,7 @@ namespace _01B_DemoWindows
                 MessageBox.Show(string.Format("Can not save image!\nError code:\"{0}\"", ex.Message), "Save image", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
-        #endregion Save Profile
+        #endregion Save image
 
         #region Set ROI & Flash ....
         private void btnSendSettings_Click(object sender, RoutedEventArgs e)
@@ -664,7 +664,7 @@ namespace _01B_DemoWindows
                 settings["flashID"] = new JValue(cbFlash.SelectedIndex);
                 settings["triggerConfig"] = new JValue(cbTriggerConfig.SelectedIndex);
                 settings["areaNoLines"] = new JValue(int.Parse(this.txtNoLines.Text));
-                settings["areaContinuous"] = new JValue((bool)chkContinuousArea.IsChecked ? 1 : 0);
+                settings["areaContinuous"] = new JValue(chkContinuousArea.IsChecked.Value ? 1 : 0);
 
                 if (!Common.isAreaCamera)
                 {
@@ -786,7 +786,7 @@ namespace _01B_DemoWindows
                 settings["flashID"] = new JValue(cbFlash.SelectedIndex);
                 settings["triggerConfig"] = new JValue(cbTriggerConfig.SelectedIndex);
                 settings["areaNoLines"] = new JValue(int.Parse(this.txtNoLines.Text));
-                settings["areaContinuous"] = new JValue((bool)chkContinuousArea.IsChecked ? 1 : 0);
+                settings["areaContinuous"] = new JValue(chkContinuousArea.IsChecked.Value ? 1 : 0);
 
                 if (!Common.isAreaCamera)
                 {
@@ -840,7 +840,6 @@ namespace _01B_DemoWindows
 
         private void textBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            TextBox textBox = sender as TextBox;
             e.Handled = System.Text.RegularExpressions.Regex.IsMatch(e.Text, "[^0-9]+");
         }
 
@@ -928,15 +927,15 @@ namespace _01B_DemoWindows
             if (this.rbAreaCamera.IsChecked.Value)
             {
                 scroll.Height = 800;
-                gI3dImage = false;
+                gIs3dImage = false;
                 imgColorWidth.Width = new GridLength(0);
             }
             else if ((this.rbLaserCameraLive.IsChecked.Value) || (this.rbLaserCameraImage.IsChecked.Value))
             {
                 this.rbRawImage.IsChecked = true;
                 scroll.Height = 600;
-                gI3dImage = this.rbLaserCameraImage.IsChecked.Value;
-                if (gI3dImage) imgColorWidth.Width = GridLength.Auto;
+                gIs3dImage = this.rbLaserCameraImage.IsChecked.Value;
+                if (gIs3dImage) imgColorWidth.Width = GridLength.Auto;
                 else imgColorWidth.Width = new GridLength(0);
             }
         }
@@ -972,16 +971,14 @@ namespace _01B_DemoWindows
                     plotCentroidProfile.Model.InvalidatePlot(true);
 
                     if (null == gBmp24) return;
-                    System.Drawing.Point point1 = new System.Drawing.Point(row + 1, 0);
-                    System.Drawing.Point point2 = new System.Drawing.Point(row + 1, gBmp24.Height);
                     Line line = new Line();
                     line.Stroke = System.Windows.Media.Brushes.White;
                     line.Fill = System.Windows.Media.Brushes.White;
                     line.StrokeLineJoin = System.Windows.Media.PenLineJoin.Bevel;
-                    line.X1 = point1.X;
-                    line.Y1 = point1.Y;
-                    line.X2 = point2.X;
-                    line.Y2 = point2.Y;
+                    line.X1 = row + 1;
+                    line.Y1 = 0;
+                    line.X2 = row + 1;
+                    line.Y2 = gBmp24.Height;
                     line.StrokeThickness = 1;
 
                     // Clear all, redraw to clear old line
@@ -1335,10 +1332,10 @@ namespace _01B_DemoWindows
             for (int a = 0; a < width * 4; a += 4)
             {
                 x = BitConverter.ToSingle(buffer, a);
-                if (gI3dImage) p[i] = x;
+                if (gIs3dImage) p[i] = x;
                 series.Points.Add(new OxyPlot.DataPoint(i++, x));
             }
-            if (gI3dImage)
+            if (gIs3dImage)
             {
                 gProfiles.Add(p);
                 this.Dispatcher.BeginInvoke(new Action(() =>
@@ -1396,8 +1393,7 @@ namespace _01B_DemoWindows
                 var width = BitConverter.ToInt32(buffer, 4 * j + 8);
                 var height = BitConverter.ToInt32(buffer, 4 * j + 12);
 
-                String strTmp = "{" + left + "," + top + "," + width + "," + height + "}\n";
-                blobContent += strTmp;
+                blobContent += "{" + left + "," + top + "," + width + "," + height + "}\n";
                 if (bitmap == null)
                 {
                     continue;
