@@ -1298,9 +1298,9 @@ namespace _01B_DemoWindows
         #region Run live
 
         #region runLiveWidthHeight
-        private int runLiveWidthHeight(Socket socket, ref int width, ref int height, byte[] buffer)
+        private Common.RunLive runLiveWidthHeight(Socket socket, ref int width, ref int height, byte[] buffer)
         {
-            if (socket.Available < 4) return 0;
+            if (socket.Available < 4) return Common.RunLive.CONTINUE;
 
             socket.Receive(buffer, 4, SocketFlags.None);
             width = BitConverter.ToInt16(buffer, 0);
@@ -1315,14 +1315,14 @@ namespace _01B_DemoWindows
             gImageHeight = height;
             gImageWidth = width;
 
-            return 1;
+            return Common.RunLive.SUCCESS;
         }
         #endregion runLiveWidthHeight
 
         #region runLiveProfiles
-        private int runLiveProfiles(Socket socket, int width, byte[] buffer, LineSeries series, int numberOfProfiles, ref bool isDisplayContinuousFirst)
+        private Common.RunLive runLiveProfiles(Socket socket, int width, byte[] buffer, LineSeries series, int numberOfProfiles, ref bool isDisplayContinuousFirst)
         {
-            if (socket.Available < width * 4) return 0;
+            if (socket.Available < width * 4) return Common.RunLive.CONTINUE;
 
             socket.Receive(buffer, width * 4, SocketFlags.None);
             Double x;
@@ -1350,7 +1350,7 @@ namespace _01B_DemoWindows
                     if (!this.g3DContinuous)
                     {
                         this.Dispatcher.BeginInvoke((Action)(() => btnStop_Click(null, null)), System.Windows.Threading.DispatcherPriority.Render);
-                        return -1;
+                        return Common.RunLive.FAIL;
                     }
                     gProfiles.Clear();
                     isDisplayContinuousFirst = true;
@@ -1361,16 +1361,16 @@ namespace _01B_DemoWindows
                 this.plotCentroidProfile.Width = this.img.Width + 46;
             }), System.Windows.Threading.DispatcherPriority.Render);
 
-            return 1;
+            return Common.RunLive.SUCCESS;
         }
         #endregion runLiveProfiles
 
         #region runLiveBlobs
-        private int runLiveBlobs(Socket socket, ref int count_blobs, byte[] bufBlobCount, Bitmap bitmap, Bitmap bitmap24)
+        private Common.RunLive runLiveBlobs(Socket socket, ref int count_blobs, byte[] bufBlobCount, Bitmap bitmap, Bitmap bitmap24)
         {
             if (count_blobs == -1)
             {
-                if (socket.Available < 4) return 0;
+                if (socket.Available < 4) return Common.RunLive.CONTINUE;
                 socket.Receive(bufBlobCount, 4, SocketFlags.None);
                 count_blobs = BitConverter.ToInt32(bufBlobCount, 0);
                 if (count_blobs < 0 || count_blobs > RECEIVE_BUFF_SIZE / 16)
@@ -1381,7 +1381,7 @@ namespace _01B_DemoWindows
             byte[] buffer = new Byte[4 * count_blobs * 4];
             if (count_blobs > 0)
             {
-                if (socket.Available < buffer.Length) return 0;
+                if (socket.Available < buffer.Length) return Common.RunLive.CONTINUE;
                 socket.Receive(buffer, buffer.Length, SocketFlags.None);
             }
 
@@ -1415,7 +1415,7 @@ namespace _01B_DemoWindows
 
             }), System.Windows.Threading.DispatcherPriority.Render);
 
-            return 1;
+            return Common.RunLive.SUCCESS;
         }
         #endregion runLiveBlobs
 
@@ -1489,8 +1489,8 @@ namespace _01B_DemoWindows
 
                     if (width == -1)
                     {
-                        int status = runLiveWidthHeight(socket, ref width, ref height, buffer);
-                        if (status == 0)
+                        Common.RunLive status = runLiveWidthHeight(socket, ref width, ref height, buffer);
+                        if (status == Common.RunLive.CONTINUE)
                         {
                             continue;
                         }
@@ -1518,12 +1518,12 @@ namespace _01B_DemoWindows
 
                     if (gIsLaser)
                     {
-                        int status = runLiveProfiles(socket, width, buffer, series, numberOfProfiles, ref isDisplayContinuousFirst);
-                        if (status == 0)
+                        Common.RunLive status = runLiveProfiles(socket, width, buffer, series, numberOfProfiles, ref isDisplayContinuousFirst);
+                        if (status == Common.RunLive.CONTINUE)
                         {
                             continue;
                         }
-                        else if (status == -1)
+                        else if (status == Common.RunLive.FAIL)
                         {
                             break;
                         }
@@ -1536,13 +1536,13 @@ namespace _01B_DemoWindows
 
                     if (gIsBlob)
                     {
-                        int status = runLiveBlobs(socket, ref count_blobs, bufBlobCount, bitmap, bitmap24);
-                        if (status == 0)
+                        Common.RunLive status = runLiveBlobs(socket, ref count_blobs, bufBlobCount, bitmap, bitmap24);
+                        if (status == Common.RunLive.CONTINUE)
                         {
                             bitmap24.Dispose();
                             continue;
                         }
-                        else if (status == -1)
+                        else if (status == Common.RunLive.FAIL)
                         {
                             break;
                         }
